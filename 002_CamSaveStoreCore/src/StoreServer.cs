@@ -483,7 +483,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
         {
             if (_hub is null) return Results.StatusCode(503);
             var deep = req.Query["deep"].ToString() == "1" || req.Query["deep"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase);
-            await _hub.RefreshAsync(deepRescan: deep);
+            await _hub.RefreshAsync(deepScan: deep);
             return Results.Json(_hub.Status());
         });
 

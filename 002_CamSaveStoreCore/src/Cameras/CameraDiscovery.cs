@@ -11,7 +11,9 @@ namespace CamSaveStore.Core.Cameras;
 /// </summary>
 public static class CameraDiscovery
 {
-    public const string HotspotHost = "192.168.10.1";
+    /// <summary>The camera's own hotspot address, always probed; CAMSAVE_HOTSPOT_HOST moves it.</summary>
+    public static string HotspotHost =>
+        Environment.GetEnvironmentVariable("CAMSAVE_HOTSPOT_HOST") is { Length: > 0 } host ? host : "192.168.10.1";
     public static async Task<IReadOnlyList<ZgpCamera>> FindAsync(
         int timeoutMs = 2000,
         IEnumerable<string>? extraHosts = null,

@@ -65,7 +65,7 @@ public sealed class CameraHub : IDisposable
             .Distinct(StringComparer.Ordinal).ToList();
 
         // A deep scan listens longer, 2800 ms instead of 2000.
-        var found = await CameraDiscovery.FindAsync(timeoutMs: deepScan ? 2800 : 2000, seedHosts: hostHints, deepScan: deepScan, ct);
+        var found = await CameraDiscovery.FindAsync(timeoutMs: deepScan ? 2800 : 2000, extraHosts: hostHints, deepScan: deepScan, ct);
         RememberDiscovered(found);
         // Unparseable configured URLs come back null and are dropped by OfType.
         var all = found.Concat(_options.IpCameras.Select(ZgpCamera.FromUrl).OfType<ZgpCamera>()).ToList();
@@ -712,7 +712,7 @@ public sealed class CameraHub : IDisposable
                 if (_recorder is not null) return true;
                 var path = StoragePaths.BuildPath(_options.Root, Session.Uid, DateTimeOffset.Now, "video/x-msvideo");
                 // Only store audio when the camera has it.
-                _recorder = new MjpegAviWriter(path, audioSampleRate: Session.HasAudio ? 8000 : 0);
+                _recorder = new MjpegAviWriter(path, audioRate: Session.HasAudio ? 8000 : 0);
                 // When a recording carries over from an earlier session (the camera moved address),
                 // keep its original start time instead of stamping it with "now".
                 RecordingSince = since ?? DateTimeOffset.Now;
