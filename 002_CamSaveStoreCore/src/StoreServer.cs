@@ -442,6 +442,8 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             if (root.TryGetProperty("motionAlerts", out var ma) &&
                 ma.ValueKind is JsonValueKind.True or JsonValueKind.False)
                 _options.MotionAlerts = ma.GetBoolean();
+            if (root.TryGetProperty("minFreeMegabytes", out var mf) && mf.TryGetInt64(out var minFree))
+                _options.MinFreeMegabytes = Math.Max(0, minFree);
 
             if (root.TryGetProperty("openBrowserOnStart", out var ob) &&
                 ob.ValueKind is JsonValueKind.True or JsonValueKind.False)
