@@ -272,6 +272,7 @@ public bool MaxQuality { get; set; } = true;
         var lastConnect = DateTime.MinValue;
         var lastKeep = DateTime.MinValue;
         var rejects = 0;
+        Task<UdpReceiveResult>? receive = null;
 
         while (!ct.IsCancellationRequested)
         {
@@ -337,7 +338,9 @@ public bool MaxQuality { get; set; } = true;
                 if (!moving) copying.Done.TrySetResult(false);
             }
 
-            var receive = udp.ReceiveAsync(ct).AsTask();
+            // A receive still pending from an earlier pass is kept rather than left behind,
+            // where it would swallow the next datagram unread.
+            receive ??= udp.ReceiveAsync(ct).AsTask();
             // During a copy the loop wakes every 20 ms so PumpAsync runs often; otherwise every
             // 250 ms.
             var wait = copying is not null ? 20 : 250;
@@ -347,6 +350,7 @@ public bool MaxQuality { get; set; } = true;
             try { result = await receive; }
             catch (OperationCanceledException) { break; }
             catch { linked = false; continue; }
+            finally { receive = null; }
             // Anything not from the camera's address is ignored.
             if (!result.RemoteEndPoint.Address.Equals(cam.Address)) continue;
             var bytes = result.Buffer;

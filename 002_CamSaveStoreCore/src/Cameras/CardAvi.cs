@@ -43,9 +43,10 @@ public static class CardAvi
                     {
                         start = at + 12;
                         // The end is clamped to the file length because a cut-off card file can
-                        // declare a movi larger than what was saved. The 8L keeps a huge declared
-                        // length from overflowing int.
-                        end = (int)Math.Min(at + 8L + len, data.Length);
+                        // declare a movi larger than what was saved, and a size the card never
+                        // wrote (0) runs to the end. The 8L keeps a huge declared length from
+                        // overflowing int.
+                        end = len > 0 ? (int)Math.Min(at + 8L + len, data.Length) : data.Length;
                         break;        // movi is the last chunk that carries frames
                     }
                     // Skipping only tag, size and type (12 bytes) enters the list instead of
