@@ -25,11 +25,11 @@ internal sealed class Harness : IDisposable
     public HubRunner Runner { get; }
     public HttpClient Http { get; }
 
-    public Harness(Action<StoreOptions>? configure = null, int? port = null)
+    public Harness(Action<StoreOptions>? configure = null, int? port = null, string platform = "linux")
     {
         Options = new StoreOptions { HttpPort = port ?? FreePort(), Root = TempDir("root") };
         configure?.Invoke(Options);
-        Runner = new HubRunner(Options, "linux");
+        Runner = new HubRunner(Options, platform);
         Runner.Start();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Options.HttpPort}/") };
     }
