@@ -32,7 +32,7 @@ public sealed class HubRunner : IDisposable
         _remote = new RemoteAccess(options, _pro);
         _server = new StoreServer(options, _store, _hub, _pro, platform) { Remote = _remote };
         // Cameras the free tier locked attach once Pro is on.
-        _pro.Changed += () => { _hub.Unlock(); _ = Scan(); };
+        _pro.Changed += () => { _hub.Unlock(); _ = _hub.RefreshAsync(); };
     }
 
     /// <summary>Returns once the server listens; throws when it cannot.</summary>
