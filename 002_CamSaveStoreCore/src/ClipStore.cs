@@ -54,10 +54,7 @@ public sealed class ClipStore
     /// <summary>Streams an upload into the library, under a new name when the usual one is taken.</summary>
     public async Task<SavedClip> SaveAsync(string camera, DateTimeOffset capturedAt, string contentType, Stream body)
     {
-        var path = StoragePaths.BuildPath(_options.Root, camera, capturedAt, contentType);
-        if (File.Exists(path))
-            path = Path.Combine(Path.GetDirectoryName(path)!,
-                Path.GetFileNameWithoutExtension(path) + "_" + Guid.NewGuid().ToString("N")[..8] + Path.GetExtension(path));
+        var path = StoragePaths.DistinctPath(StoragePaths.BuildPath(_options.Root, camera, capturedAt, contentType));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write))
             await body.CopyToAsync(file);

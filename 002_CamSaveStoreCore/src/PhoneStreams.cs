@@ -611,8 +611,7 @@ internal sealed class PhoneStreams : IDisposable
     {
         // An id matched by the guid route constraint is always longer than 8 characters.
         var p = StoragePaths.BuildPath(_options.Root, "Phone-" + id[..8], DateTimeOffset.Now, mime);
-        // On a name collision, 8 hex characters from a new Guid are inserted before the extension.
-        return File.Exists(p) ? Path.Combine(Path.GetDirectoryName(p)!, Path.GetFileNameWithoutExtension(p) + "_" + Guid.NewGuid().ToString("N")[..8] + Path.GetExtension(p)) : p;
+        return StoragePaths.DistinctPath(p);
     }
     public void Dispose()
     {

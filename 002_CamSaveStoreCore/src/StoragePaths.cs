@@ -60,4 +60,13 @@ public static class StoragePaths
         var name = BuildFileName(camera, capturedAt, mime);
         return Path.Combine(root, label, day, name);
     }
+
+    /// <summary>
+    /// The path itself when it is free; on a name collision, 8 hex characters from a new Guid are
+    /// inserted before the extension.
+    /// </summary>
+    public static string DistinctPath(string path) => File.Exists(path)
+        ? Path.Combine(Path.GetDirectoryName(path)!,
+            Path.GetFileNameWithoutExtension(path) + "_" + Guid.NewGuid().ToString("N")[..8] + Path.GetExtension(path))
+        : path;
 }
