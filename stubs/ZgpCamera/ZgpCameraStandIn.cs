@@ -256,12 +256,11 @@ public sealed class ZgpCameraStandIn : IDisposable
             try
             {
                 var jpeg = _scene.NextFrame();
-                const int first = 1400, rest = 1400;
                 var fragments = new List<byte[]>();
                 for (int at = 0, n = 0; at < jpeg.Length; n++)
                 {
                     var head = n == 0 ? 40 : 24;
-                    var take = Math.Min(n == 0 ? first : rest, jpeg.Length - at);
+                    var take = Math.Min(1400, jpeg.Length - at);
                     var packet = new byte[head + take];
                     Head(packet, '2', 3);
                     packet[16] = frameId;
