@@ -60,7 +60,7 @@ public class CameraTests
 
         var clip = Assert.Single((await h.Json("api/clips?camera=CAM-0011")).EnumerateArray());
         Assert.Equal(saved, clip.GetProperty("name").GetString());
-        var avi = await h.Http.GetByteArrayAsync("api/clips/content?path=" + Uri.EscapeDataString(clip.GetProperty("path").GetString()!));
+        var avi = await h.Content(clip.GetProperty("path").GetString()!);
         Assert.True(Count(avi, "00dc") >= 2 * 5, "frames");
         Assert.True(Count(avi, "01wb") > 0, "sound");
     }
@@ -95,7 +95,7 @@ public class CameraTests
 
         var path = copy.GetProperty("saved").GetString()!;
         Assert.Contains((await h.Json("api/clips")).EnumerateArray(), c => c.GetProperty("path").GetString() == path);
-        var avi = await h.Http.GetByteArrayAsync("api/clips/content?path=" + Uri.EscapeDataString(path));
+        var avi = await h.Content(path);
         Assert.Equal(2 * 20, Count(avi, "00dc"));   // 4 s at 5 fps, each frame indexed in idx1
     }
 

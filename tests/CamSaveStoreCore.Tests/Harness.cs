@@ -62,6 +62,9 @@ internal sealed class Harness : IDisposable
         return (resp.StatusCode, text.Length > 0 ? JsonDocument.Parse(text).RootElement.Clone() : default);
     }
 
+    /// <summary>A recording's bytes, by its path below the root.</summary>
+    public Task<byte[]> Content(string path) => Http.GetByteArrayAsync("api/clips/content?path=" + Uri.EscapeDataString(path));
+
     /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
     public static async Task Until(Func<Task<bool>> condition, int seconds = 15, string what = "condition")
     {

@@ -38,7 +38,7 @@ public class PhoneTests
 
         var clip = Assert.Single((await h.Json("api/clips")).EnumerateArray());
         Assert.Equal("Phone-" + id[..8], clip.GetProperty("camera").GetString());
-        var avi = await h.Http.GetByteArrayAsync("api/clips/content?path=" + Uri.EscapeDataString(clip.GetProperty("path").GetString()!));
+        var avi = await h.Content(clip.GetProperty("path").GetString()!);
         Assert.Equal(5, BinaryPrimitives.ReadInt32LittleEndian(avi.AsSpan(48)));   // avih total frames
     }
 
@@ -146,7 +146,7 @@ public class PhoneTests
         await h.Post($"api/phones/{id}/record?on=false");
         var clip = Assert.Single((await h.Json("api/clips")).EnumerateArray());
         Assert.EndsWith(".mp4", clip.GetProperty("name").GetString());
-        var mp4 = await h.Http.GetByteArrayAsync("api/clips/content?path=" + Uri.EscapeDataString(clip.GetProperty("path").GetString()!));
+        var mp4 = await h.Content(clip.GetProperty("path").GetString()!);
         Assert.Equal(Init, mp4[..Init.Length]);
         var at = Init.Length;
         foreach (var expected in new ulong[] { 0, 3000, 6000, 9000 })

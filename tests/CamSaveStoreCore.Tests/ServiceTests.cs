@@ -38,7 +38,7 @@ public class ServiceTests
         using var infoResp = Send(h, HttpMethod.Get, "api/pair/info", token);
         var info = JsonDocument.Parse(await infoResp.Content.ReadAsStringAsync()).RootElement;
         var uri = info.GetProperty("uri").GetString()!;
-        Assert.Equal(StoreServer.BuildPairingUri(h.Options, LanNetwork_PrimaryLanIps()), uri);
+        Assert.Equal(StoreServer.BuildPairingUri(h.Options, Cameras.LanNetwork.PrimaryLanIps()), uri);
         Assert.Contains("&n=Shed", uri);
         Assert.Contains("&t=tok%20en", uri);
 
@@ -59,8 +59,6 @@ public class ServiceTests
         Assert.Equal(HttpStatusCode.NotFound, Send(h, HttpMethod.Get, "api/pair/info", token, ("X-CamSave-Relay", "1")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Send(h, HttpMethod.Get, "api/pair/qr.svg", token, ("X-CamSave-Relay", "1")).StatusCode);
     }
-
-    static IReadOnlyList<string> LanNetwork_PrimaryLanIps() => Cameras.LanNetwork.PrimaryLanIps();
 
     [Fact]
     public async Task AccessTokenGuardsTheApiButNotThePageOrPing()

@@ -34,7 +34,7 @@ public class StoreApiTests
         Assert.Single((await h.Json("api/clips?camera=Front%20Door")).EnumerateArray());
         Assert.Empty((await h.Json("api/clips?camera=Garage")).EnumerateArray());
 
-        Assert.Equal(bytes, await h.Http.GetByteArrayAsync("api/clips/content?path=" + Uri.EscapeDataString(path)));
+        Assert.Equal(bytes, await h.Content(path));
         var status = await h.Json("api/status");
         Assert.Equal(1, status.GetProperty("clips").GetInt32());
         Assert.Equal(5, status.GetProperty("usedByCamSaveBytes").GetInt64());
