@@ -40,6 +40,9 @@ public class PhoneTests
         Assert.Equal("Phone-" + id[..8], clip.GetProperty("camera").GetString());
         var avi = await h.Content(clip.GetProperty("path").GetString()!);
         Assert.Equal(5, BinaryPrimitives.ReadInt32LittleEndian(avi.AsSpan(48)));   // avih total frames
+        // idx1 counts its offsets from the movi tag, so the first entry lands on the first frame.
+        var first = avi.AsSpan().IndexOf("movi"u8) + BinaryPrimitives.ReadInt32LittleEndian(avi.AsSpan(avi.AsSpan().LastIndexOf("idx1"u8) + 16));
+        Assert.Equal("00dc", Encoding.ASCII.GetString(avi, first, 4));
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public sealed class MjpegAviWriter : IDisposable
     private readonly FileStream _fs;
     private readonly BinaryWriter _w;
     /// <summary>
-    /// Offsets are relative to _moviStart; Finish writes them as int.
+    /// Offsets are relative to the movi tag, 4 bytes before _moviStart; Finish writes them as int.
     /// </summary>
     private readonly List<(string Tag, long Offset, int Length)> _index = new();
     private readonly int _audioRate;
@@ -66,8 +66,9 @@ public sealed class MjpegAviWriter : IDisposable
         }
         _lastAt = at;
 
-        // The first frame's offset is 0, which is the position just after the movi tag.
-        long chunkStart = _fs.Position - _moviStart;
+        // The first frame's offset is 4, counted from the movi tag, as players that seek with
+        // idx1 read it.
+        long chunkStart = _fs.Position - _moviStart + 4;
         _w.Write(Tag("00dc"));                          // stream 0, compressed video
         _w.Write(jpeg.Length);
         _w.Write(jpeg);
@@ -109,7 +110,7 @@ public sealed class MjpegAviWriter : IDisposable
         // Two bytes a sample, in host byte order.
         Buffer.BlockCopy(pcm, 0, wav, 0, wav.Length);
 
-        long chunkStart = _fs.Position - _moviStart;
+        long chunkStart = _fs.Position - _moviStart + 4;
         _w.Write(Tag("01wb"));       // stream 1, wave audio
         _w.Write(wav.Length);
         _w.Write(wav);
@@ -230,7 +231,7 @@ public sealed class MjpegAviWriter : IDisposable
         _moviSizePos = _fs.Position;
         _w.Write(0);                 // size placeholder
         _w.Write(Tag("movi"));
-        // Chunk offsets and the movi size are measured from here.
+        // The movi size is measured from here, and chunk offsets from the tag 4 bytes before.
         _moviStart = _fs.Position;
     }
 
@@ -243,7 +244,7 @@ public sealed class MjpegAviWriter : IDisposable
         // The + 4 counts the movi tag itself.
         int moviListSize = (int)(endPos - _moviStart) + 4; // from the 'movi' tag through all chunks
 
-        // idx1: offsets here are relative to the start of movi's data.
+        // idx1: offsets here are relative to the movi tag.
         _w.Write(Tag("idx1"));
         // Each index entry is 16 bytes: tag, flags, offset, length.
         _w.Write(_index.Count * 16);
