@@ -10,6 +10,7 @@ sealed class PhoneMp4Recording : IDisposable
     readonly FileStream _file;
     readonly List<PendingFragment> _pending = new(4);
     ulong? _origin;
+    Dictionary<uint, uint> _timescales = new();
     ulong _lastTimestamp;
     ulong _pendingVideoTimestamp;
     bool _hasPendingVideo;
@@ -43,6 +44,25 @@ sealed class PhoneMp4Recording : IDisposable
         for (int i = 4; i <= last; i++)
             if (data.AsSpan(i, 4).SequenceEqual(name)) return i;
         return -1;
+    }
+
+    /// <summary>
+    /// Each track's timescale from the init: a tkhd names the track and the mdhd after it holds
+    /// the scale. A version 1 box has 8-byte times, which moves either field 8 bytes on.
+    /// </summary>
+    internal static Dictionary<uint, uint> Timescales(byte[] init)
+    {
+        var scales = new Dictionary<uint, uint>();
+        uint track = 0;
+        for (int i = 4; i + 28 <= init.Length; i++)
+        {
+            bool tkhd = init.AsSpan(i, 4).SequenceEqual("tkhd"u8);
+            if (!tkhd && !init.AsSpan(i, 4).SequenceEqual("mdhd"u8)) continue;
+            uint value = BinaryPrimitives.ReadUInt32BigEndian(init.AsSpan(i + (init[i + 4] == 1 ? 24 : 16), 4));
+            if (tkhd) track = value;
+            else if (track > 0 && value > 0) scales[track] = value;
+        }
+        return scales;
     }
 
     internal static bool IsVideo(byte[] fragment)
@@ -98,13 +118,20 @@ sealed class PhoneMp4Recording : IDisposable
             // written once, and that keyframe's timestamp becomes the origin.
             if (!key || init.Length == 0) return false;
             _origin = timestamp;
+            _timescales = Timescales(init);
             _file.Write(init);
         }
 
-        if (timestamp < _origin.Value) return false;
+        // The origin is a video time. Another track counts in its own timescale, so the origin is
+        // converted to it; for example, 900000 at 90 kHz is 480000 at 48 kHz.
+        ulong origin = _origin.Value;
+        if (!video && _timescales.TryGetValue(1, out var videoScale) &&
+            _timescales.TryGetValue(BinaryPrimitives.ReadUInt32BigEndian(fragment.AsSpan(Box(fragment, "tfhd") + 8, 4)), out var scale))
+            origin = (ulong)((UInt128)origin * scale / videoScale);
+        if (timestamp < origin) return false;
         byte[] rebased = (byte[])fragment.Clone();
         // For example, with origin 1000000 and timestamp 1003000, the rebased value is 3000.
-        ulong relative = timestamp - _origin.Value;
+        ulong relative = timestamp - origin;
         BinaryPrimitives.WriteUInt64BigEndian(rebased.AsSpan(tfdt + 8, 8), relative);
         // Finalize the previous video fragment from the gap between base media
         // decode times. The sample duration equals the time to this next video
@@ -170,9 +197,10 @@ sealed class PhoneMp4Recording : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        if (_pending.Count > 0) FlushPending(true);
-        bool streamEmpty = _file.Length == 0;
-        _file.Dispose();
+        bool streamEmpty;
+        // The file is closed even if the last write throws.
+        try { if (_pending.Count > 0) FlushPending(true); }
+        finally { streamEmpty = _file.Length == 0; _file.Dispose(); }
         if (streamEmpty)
             // No segment was ever accepted for this stream — don't leave a
             // frame-less MP4 stub in the archive for the UI to enumerate.

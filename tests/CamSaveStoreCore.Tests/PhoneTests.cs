@@ -95,11 +95,15 @@ public class PhoneTests
 
     static byte[] U64(ulong v) { var b = new byte[8]; BinaryPrimitives.WriteUInt64BigEndian(b, v); return b; }
 
-    static readonly byte[] Init = [.. Box("ftyp", "isom"u8.ToArray(), U32(0)), .. Box("moov", Box("mvhd", new byte[100]))];
+    // Track 1 is video at 90 kHz, track 2 sound at 48 kHz.
+    static byte[] Track(uint track, uint timescale) => Box("trak", Box("tkhd", U32(0), U32(0), U32(0), U32(track), new byte[68]),
+        Box("mdia", Box("mdhd", U32(0), U32(0), U32(0), U32(timescale), U32(0), U32(0))));
 
-    static byte[] Fragment(uint sequence, ulong time, bool key) => [.. Box("moof",
+    static readonly byte[] Init = [.. Box("ftyp", "isom"u8.ToArray(), U32(0)), .. Box("moov", Box("mvhd", new byte[100]), Track(1, 90000), Track(2, 48000))];
+
+    static byte[] Fragment(uint sequence, ulong time, bool key, uint track = 1) => [.. Box("moof",
             Box("mfhd", U32(0), U32(sequence)),
-            Box("traf", Box("tfhd", U32(0), U32(1)), Box("tfdt", U32(0x01000000), U64(time)),
+            Box("traf", Box("tfhd", U32(0), U32(track)), Box("tfdt", U32(0x01000000), U64(time)),
                 Box("trun", U32(0x000701), U32(1), U32(0), U32(0), U32(4), U32(key ? 0u : 0x00010000u)))),
         .. Box("mdat", [1, 2, 3, (byte)sequence])];
 
@@ -133,7 +137,9 @@ public class PhoneTests
         await Send(upload, Encoding.UTF8.GetBytes("""{"name":"Pixel","width":1280,"fps":30,"quality":80,"record":true,"codec":"h264","mime":"video/mp4; codecs=\"avc1.42E01E\""}"""),
             WebSocketMessageType.Text);
         Assert.Equal(WebSocketMessageType.Text, (await Receive(upload)).Type);
-        byte[][] fragments = [Fragment(1, 900_000, true), Fragment(2, 903_000, false), Fragment(3, 906_000, true), Fragment(4, 909_000, false)];
+        // The sound fragment starts 1/30 s after the first key frame, counted at its own 48 kHz.
+        byte[][] fragments = [Fragment(1, 900_000, true), Fragment(2, 903_000, false), Fragment(3, 906_000, true),
+            Fragment(4, 481_600, false, track: 2), Fragment(5, 909_000, false)];
         foreach (var message in new[] { Init }.Concat(fragments))
         {
             await Send(upload, message);
@@ -145,6 +151,7 @@ public class PhoneTests
         Assert.Equal(Init, (await Receive(watch)).Data);
         Assert.Equal(fragments[2], (await Receive(watch)).Data);
         Assert.Equal(fragments[3], (await Receive(watch)).Data);
+        Assert.Equal(fragments[4], (await Receive(watch)).Data);
 
         await h.Post($"api/phones/{id}/record?on=false");
         var clip = Assert.Single((await h.Json("api/clips")).EnumerateArray());
@@ -152,7 +159,7 @@ public class PhoneTests
         var mp4 = await h.Content(clip.GetProperty("path").GetString()!);
         Assert.Equal(Init, mp4[..Init.Length]);
         var at = Init.Length;
-        foreach (var expected in new ulong[] { 0, 3000, 6000, 9000 })
+        foreach (var expected in new ulong[] { 0, 3000, 6000, 1600, 9000 })
         {
             Assert.Equal(expected, Tfdt(mp4, at));
             at += mp4.AsSpan(at).IndexOf("tfdt"u8) + 4;
