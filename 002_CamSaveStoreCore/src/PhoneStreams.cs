@@ -75,7 +75,7 @@ internal sealed class PhoneStreams : IDisposable
         // The stopped ids persist across restarts. A missing, unreadable or malformed file just
         // leaves the set empty.
         try { if (File.Exists(_stoppedPath)) foreach (var stoppedId in System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(_stoppedPath)) ?? []) _stoppedIds.Add(stoppedId); }
-        catch (IOException) { } catch (System.Text.Json.JsonException) { }
+        catch (IOException) { } catch (UnauthorizedAccessException) { } catch (System.Text.Json.JsonException) { }
         // Sweeps every 10 s under the lock. It leaves Stopped and RecordWanted alone, so an H.264
         // phone that comes back reopens a file on its next fragment.
         _timer = new Timer(_ => { lock (_gate) foreach (var overIdle in _streams.Values) if (!overIdle.Stopped && DateTimeOffset.UtcNow - overIdle.Seen > RecordingIdleTimeout) { FinishRecording(overIdle); overIdle.Fragments.Clear(); overIdle.BufferedBytes = 0; } }, null, 10_000, 10_000);
@@ -276,6 +276,16 @@ internal sealed class PhoneStreams : IDisposable
         SignalControl(s);
     }
 
+    /// <summary>
+    /// Starts the recording that an upload wants. A file that cannot be made is reported on the
+    /// stream, as a failed write is, instead of ending the upload.
+    /// </summary>
+    private void TryRecord(string id, StreamState s)
+    {
+        try { Record(id, s, true); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { s.Error = e.Message; SignalControl(s); }
+    }
+
     private async Task Upload(string id, HttpContext context)
     {
         if (!context.WebSockets.IsWebSocketRequest) { context.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
@@ -343,7 +353,7 @@ internal sealed class PhoneStreams : IDisposable
                             if (document.RootElement.TryGetProperty("actualHeight", out var ah)) s.ActualHeight = ah.GetInt32();
                             // An invalid setting here throws ArgumentException, which ends the
                             // connection with Revision still 0.
-                            if (s.Revision == 0) { Configure(s, document.RootElement); if (document.RootElement.TryGetProperty("name", out var name)) s.Name = name.GetString()?[..Math.Min(80, name.GetString()!.Length)] ?? "Phone camera"; if (document.RootElement.TryGetProperty("record", out var record) && record.GetBoolean()) Record(id, s, true); }
+                            if (s.Revision == 0) { Configure(s, document.RootElement); if (document.RootElement.TryGetProperty("name", out var name)) s.Name = name.GetString()?[..Math.Min(80, name.GetString()!.Length)] ?? "Phone camera"; if (document.RootElement.TryGetProperty("record", out var record) && record.GetBoolean()) TryRecord(id, s); }
                             if (asyncAck) SignalControl(s);
                         }
                         if (!asyncAck) response = State(id, s);
@@ -431,7 +441,7 @@ internal sealed class PhoneStreams : IDisposable
             s.Bytes = s.Frames = 0;
             s.ActualFps = s.Mbps = 0;
             s.MeterAt = DateTimeOffset.UtcNow;
-            if (s.RecordWanted) { FinishRecording(s); Record(id, s, true); }
+            if (s.RecordWanted) { FinishRecording(s); TryRecord(id, s); }
             Signal(s);
             SignalControl(s);
             return;
@@ -458,10 +468,10 @@ internal sealed class PhoneStreams : IDisposable
                 s.BufferedBytes = 0;
                 s.LastSourceSequence = 0;
                 FinishRecording(s);
-                if (s.RecordWanted) Record(id, s, true);
+                if (s.RecordWanted) TryRecord(id, s);
             }
         }
-        if (s.RecordWanted && s.Mp4 == null) Record(id, s, true);
+        if (s.RecordWanted && s.Mp4 == null) TryRecord(id, s);
         bool recorded = false;
         try
         {

@@ -165,4 +165,20 @@ public class PhoneTests
             at += mp4.AsSpan(at).IndexOf("tfdt"u8) + 4;
         }
     }
+
+    [Fact]
+    public async Task UploadGoesOnAndShowsTheErrorWhenItsRecordingCannotBeMade()
+    {
+        using var h = new Harness();
+        var id = Guid.NewGuid().ToString();
+        File.WriteAllText(Path.Combine(h.Options.Root, "Phone-" + id[..8]), "");   // a file where the phone's folder goes
+        using var upload = await Connect(h, id, "upload");
+        foreach (var message in new[] { Encoding.UTF8.GetBytes("""{"record":true,"codec":"h264"}"""), Init, Fragment(1, 900_000, true) })
+        {
+            await Send(upload, message, message[0] == '{' ? WebSocketMessageType.Text : WebSocketMessageType.Binary);
+            Assert.Equal(WebSocketMessageType.Text, (await Receive(upload)).Type);
+        }
+        var phone = Assert.Single((await h.Json("api/phones")).EnumerateArray());
+        Assert.False(string.IsNullOrEmpty(phone.GetProperty("error").GetString()));
+    }
 }
