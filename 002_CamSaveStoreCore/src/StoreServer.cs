@@ -388,6 +388,11 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             using var doc = await JsonDocument.ParseAsync(req.Body);
             var root = doc.RootElement;
 
+            // Turning on any of the Pro settings needs Pro, and is checked before
+            // anything changes.
+            if (!IsPro && RequestsProSetting(root))
+                return NeedsPro();
+
             if (root.TryGetProperty("root", out var newRoot) &&
                 newRoot.ValueKind == JsonValueKind.String)
             {
@@ -411,10 +416,6 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             if (root.TryGetProperty("maxQuality", out var mq) &&
                 mq.ValueKind is JsonValueKind.True or JsonValueKind.False)
                 _options.MaxQuality = mq.GetBoolean();
-
-            // Turning on any of the Pro settings needs Pro.
-            if (!IsPro && RequestsProSetting(root))
-                return NeedsPro();
 
             if (root.TryGetProperty("autoBrightness", out var ab) &&
                 ab.ValueKind is JsonValueKind.True or JsonValueKind.False)
