@@ -60,9 +60,12 @@ public sealed class CameraHub : IDisposable
     public async Task RefreshAsync(bool deepScan, CancellationToken ct = default)
     {
         // Hosts we already know about, so discovery can probe them directly when broadcasts are silent.
-        var hostHints = _options.KnownCameras.Select(k => k.Host)
-            .Concat(_cameras.Values.Where(m => !m.Session.Uid.StartsWith("IPCAM-")).Select(m => m.Session.Host))
-            .Distinct(StringComparer.Ordinal).ToList();
+        // They are read under the lock that RememberDiscovered holds while another refresh adds one.
+        List<string> hostHints;
+        lock (_options)
+            hostHints = _options.KnownCameras.Select(k => k.Host)
+                .Concat(_cameras.Values.Where(m => !m.Session.Uid.StartsWith("IPCAM-")).Select(m => m.Session.Host))
+                .Distinct(StringComparer.Ordinal).ToList();
 
         // A deep scan listens longer, 2800 ms instead of 2000.
         var found = await CameraDiscovery.FindAsync(timeoutMs: deepScan ? 2800 : 2000, extraHosts: hostHints, deepScan: deepScan, ct);
@@ -480,17 +483,19 @@ public sealed class CameraHub : IDisposable
                 {
                     await using (var sink = new FileStream(temp, FileMode.Create, FileAccess.Write))
                     {
+                        // A report runs later on the thread pool, so it only moves the percent of a
+                        // copy that is still copying, under the lock that every step away from it takes.
                         if (!await Session.DownloadSdFileAsync(
-                                file, sink, new Progress<(long Received, long Total)>(p => CardCopy = CardCopy with
+                                file, sink, new Progress<(long Received, long Total)>(p => { lock (_gate) if (CardCopy is { State: "copying" }) CardCopy = CardCopy with
                                 {
                                     Percent = p.Total > 0 ? (int)(p.Received * 100 / p.Total) : 0,
-                                }), ct))
+                                }; }), ct))
                         {
-                            CardCopy = CardCopy with { State = "failed" };
+                            lock (_gate) CardCopy = CardCopy with { State = "failed" };
                             return;
                         }
                     }
-                    CardCopy = CardCopy with { Percent = 100, State = "saving" };
+                    lock (_gate) CardCopy = CardCopy with { Percent = 100, State = "saving" };
                     // file.Start is Unix seconds. The stored clip is named and timed by when it
                     // was recorded, not when it was copied.
                     var when = DateTimeOffset.FromUnixTimeSeconds(file.Start).ToLocalTime();
@@ -508,7 +513,7 @@ public sealed class CameraHub : IDisposable
                 catch
                 {
                     // Any exception, including the one from cancelling, ends as "failed".
-                    CardCopy = CardCopy with { State = "failed" };
+                    lock (_gate) CardCopy = CardCopy with { State = "failed" };
                 }
                 finally
                 {
