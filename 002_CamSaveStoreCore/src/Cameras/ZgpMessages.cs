@@ -20,7 +20,7 @@ public sealed class ZgpMessages
         int len = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(20));
         int count = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(24));
         // Rejects payloads reaching past the buffer and fragment indices outside the count.
-        if (len < 0 || 36 + len > b.Length || count is < 1 or > 256 || n >= count)
+        if (len < 0 || len > b.Length - 36 || count is < 1 or > 256 || n >= count)
             return null;
         if (id != _id) { _id = id; _parts.Clear(); _count = count; }
         // A repeated index overwrites its fragment rather than counting twice.

@@ -136,7 +136,7 @@ public static partial class ZgpWire
 		}
 		var pktLen = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(20));
 		// A block must carry at least 5 data bytes and must fit inside the datagram.
-		if (pktLen < 5 || 28 + pktLen > b.Length)
+		if (pktLen < 5 || pktLen > b.Length - 28)
 		{
 			return null;
 		}
@@ -263,7 +263,7 @@ public static partial class ZgpWire
 		var offset = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(100));
 		var length = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(104));
 		// Negative offsets or lengths, or data running past the payload, reject the whole piece.
-		if (offset < 0 || length < 0 || 108 + length > payload.Length)
+		if (offset < 0 || length < 0 || length > payload.Length - 108)
 		{
 			return null;
 		}
@@ -349,7 +349,7 @@ public static partial class ZgpWire
 		}
 		var length = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(20));
 		// The declared length must be at least size and must fit in the datagram.
-		return length < size || 28 + length > b.Length ? null : b.AsSpan(28, length).ToArray();
+		return length < size || length > b.Length - 28 ? null : b.AsSpan(28, length).ToArray();
 	}
 
 	private static string CString(byte[] b, int at, int max)
