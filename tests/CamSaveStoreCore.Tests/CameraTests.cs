@@ -54,7 +54,16 @@ public class CameraTests
         await Harness.Until(async () => (await CameraStatus(h, "CAM-0011")).GetProperty("sound").GetBoolean(), what: "sound");
 
         Assert.Equal(HttpStatusCode.OK, (await h.Post("api/cameras/CAM-0011/record?on=true")).Status);
-        await Task.Delay(2000);
+        // The live view gets each frame as it is recorded, so seven parts (the first may be the
+        // snapshot) mean six recorded frames, however slowly this machine runs.
+        using (var live = await h.Http.GetStreamAsync("api/cameras/CAM-0011/stream"))
+        using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+        {
+            var seen = new StringBuilder();
+            var buffer = new byte[1 << 16];
+            while (seen.ToString().Split("--camsaveframe").Length <= 7)
+                seen.Append(Encoding.Latin1.GetString(buffer, 0, await live.ReadAsync(buffer, timeout.Token)));
+        }
         var (_, stopped) = await h.Post("api/cameras/CAM-0011/record?on=false");
         var saved = stopped.GetProperty("saved").GetString();
 
