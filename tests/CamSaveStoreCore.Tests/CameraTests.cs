@@ -62,7 +62,11 @@ public class CameraTests
             var seen = new StringBuilder();
             var buffer = new byte[1 << 16];
             while (seen.ToString().Split("--camsaveframe").Length <= 7)
-                seen.Append(Encoding.Latin1.GetString(buffer, 0, await live.ReadAsync(buffer, timeout.Token)));
+            {
+                var read = await live.ReadAsync(buffer, timeout.Token);
+                Assert.True(read > 0, "the live view ended");
+                seen.Append(Encoding.Latin1.GetString(buffer, 0, read));
+            }
         }
         var (_, stopped) = await h.Post("api/cameras/CAM-0011/record?on=false");
         var saved = stopped.GetProperty("saved").GetString();
