@@ -486,10 +486,12 @@ public sealed class CameraHub : IDisposable
                         // A report runs later on the thread pool, so it only moves the percent of a
                         // copy that is still copying, under the lock that every step away from it takes.
                         if (!await Session.DownloadSdFileAsync(
-                                file, sink, new Progress<(long Received, long Total)>(p => { lock (_gate) if (CardCopy is { State: "copying" }) CardCopy = CardCopy with
+                                file, sink, new Progress<(long Received, long Total)>(p =>
                                 {
-                                    Percent = p.Total > 0 ? (int)(p.Received * 100 / p.Total) : 0,
-                                }; }), ct))
+                                    lock (_gate)
+                                        if (CardCopy is { State: "copying" } copying)
+                                            CardCopy = copying with { Percent = p.Total > 0 ? (int)(p.Received * 100 / p.Total) : 0 };
+                                }), ct))
                         {
                             lock (_gate) CardCopy = CardCopy with { State = "failed" };
                             return;
