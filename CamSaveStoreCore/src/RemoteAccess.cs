@@ -139,8 +139,8 @@ public sealed class RemoteAccess : IDisposable
             if (req?.P is null || !req.P.StartsWith('/')) return null;
 
             var plain = await ForwardAsync(req.M ?? "GET", req.P, ct);
-            var sealed_ = Encrypt(key, JsonSerializer.SerializeToUtf8Bytes(plain, Json));
-            return new { id = item.Id, blob = Convert.ToBase64String(sealed_) };
+            var sealedReply = Encrypt(key, JsonSerializer.SerializeToUtf8Bytes(plain, Json));
+            return new { id = item.Id, blob = Convert.ToBase64String(sealedReply) };
         }
         catch
         {
@@ -160,13 +160,13 @@ public sealed class RemoteAccess : IDisposable
         byte[]? upload = null;
         // Example: "/a?__b=QQ%3D%3D&y=1" becomes "/a?y=1", and "/a?x=1&__b=QQ%3D%3D" becomes
         // "/a?x=1". Bad Base64 throws, so the message gets no answer.
-        var __i = path.IndexOf("__b=", StringComparison.Ordinal);
-        if (__i > 0)
+        var bodyAt = path.IndexOf("__b=", StringComparison.Ordinal);
+        if (bodyAt > 0)
         {
-            var end = path.IndexOf('&', __i);
-            var val = Uri.UnescapeDataString(end < 0 ? path[(__i + 4)..] : path[(__i + 4)..end]);
+            var end = path.IndexOf('&', bodyAt);
+            var val = Uri.UnescapeDataString(end < 0 ? path[(bodyAt + 4)..] : path[(bodyAt + 4)..end]);
             upload = Convert.FromBase64String(val);
-            path = (path[..(path[__i - 1] == '?' && end >= 0 ? __i : __i - 1)] + (end < 0 ? "" : path[end..])).Replace("?&", "?");
+            path = (path[..(path[bodyAt - 1] == '?' && end >= 0 ? bodyAt : bodyAt - 1)] + (end < 0 ? "" : path[end..])).Replace("?&", "?");
         }
 
         using var msg = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{_options.HttpPort}{path}");

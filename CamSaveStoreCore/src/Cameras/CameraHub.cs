@@ -550,14 +550,14 @@ public sealed class CameraHub : IDisposable
         {
             // Recording, viewers and the display all get the enhanced frame. Analysis below still
             // gets the camera's original frame.
-            var @out = EnhanceOn ? ImageEnhance.Apply(jpeg) : jpeg;
-            _display = @out;
+            var shown = EnhanceOn ? ImageEnhance.Apply(jpeg) : jpeg;
+            _display = shown;
             lock (_gate)
             {
-                _recorder?.Write(@out, DateTimeOffset.Now);
+                _recorder?.Write(shown, DateTimeOffset.Now);
                 foreach (var v in _viewers)
                 {
-                    try { v(@out); } catch { /* one viewer's failure must not starve the rest */ }
+                    try { v(shown); } catch { /* one viewer's failure must not starve the rest */ }
                 }
             }
 

@@ -373,22 +373,22 @@ public bool MaxQuality { get; set; } = true;
                 session = newSession;
                 _liveSession = newSession;
                 if (status == 0 &&
-                    ZgpWire.ControlSession(bytes) is { } zoneSession)
+                    ZgpWire.ControlSession(bytes) is { } controlSession)
                 {
                     // _controlSession is never cleared, so the clock, zone, card and night
                     // requests go out once per session object, not once per reconnect.
                     var first = _controlSession is null;
-                    _controlSession = zoneSession;
+                    _controlSession = controlSession;
                     if (first)
                     {
                         try
                         {
                             foreach (var packet in new[]
                             {
-                                ZgpWire.Clock(zoneSession, DateTimeOffset.Now),
-                                ZgpWire.ZoneRequest(zoneSession),
-                                ZgpWire.SdCardRequest(zoneSession),
-                                ZgpWire.NightRequest(zoneSession),
+                                ZgpWire.Clock(controlSession, DateTimeOffset.Now),
+                                ZgpWire.ZoneRequest(controlSession),
+                                ZgpWire.SdCardRequest(controlSession),
+                                ZgpWire.NightRequest(controlSession),
                             })
                             {
                                 await udp.SendAsync(packet, packet.Length, cam);

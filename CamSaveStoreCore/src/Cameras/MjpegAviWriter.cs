@@ -25,8 +25,8 @@ public sealed class MjpegAviWriter : IDisposable
     private int _frameCount;
     private long _moviStart;      // offset of the movi list's data (after its type tag)
     private long _moviSizePos;    // position of the movi list size word, patched at the end
-    private long _frameCountPos;  // several header words are only known once frames exist
-    private long _rateFramePos;
+    private long _ratePos;        // several header words are only known once frames exist
+    private long _microSecPerFramePos;
     private long _totalFramesPos;
     private long _widthPos;
     private long _heightPos;
@@ -136,7 +136,7 @@ public sealed class MjpegAviWriter : IDisposable
         // avih: the main header, read by players for overall geometry and timing.
         _w.Write(Tag("avih"));
         _w.Write(56);
-        _rateFramePos = _fs.Position;
+        _microSecPerFramePos = _fs.Position;
         _w.Write(33333);             // dwMicroSecPerFrame placeholder (~30 fps, patched later)
         _w.Write(0);                 // dwMaxBytesPerSec (advisory, unused by most players)
         _w.Write(0);                 // dwPaddingGranularity
@@ -168,7 +168,7 @@ public sealed class MjpegAviWriter : IDisposable
         _w.Write((short)0);          // wLanguage
         _w.Write(0);                 // dwInitialFrames
         _w.Write(1);                 // dwScale
-        _frameCountPos = _fs.Position;
+        _ratePos = _fs.Position;
         // This position holds dwRate; Finish overwrites it with the rounded fps.
         _w.Write(30);                // dwRate placeholder (frames per second)
         _w.Write(0);                 // dwStart
@@ -269,10 +269,10 @@ public sealed class MjpegAviWriter : IDisposable
         Patch(_streamLenPos, _frameCount);
         if (HasAudio) Patch(_audioLenPos, (int)_audioSamples);
         // Microseconds per frame, e.g. 12.5 fps gives 80,000.
-        Patch(_rateFramePos, fps > 0 ? (int)(1_000_000 / fps) : 33333);
+        Patch(_microSecPerFramePos, fps > 0 ? (int)(1_000_000 / fps) : 33333);
         // dwRate is a whole number over dwScale 1. Math.Round rounds halves to even, so 12.5
         // becomes 12.
-        Patch(_frameCountPos, fps > 0 ? (int)Math.Round(fps) : 30);
+        Patch(_ratePos, fps > 0 ? (int)Math.Round(fps) : 30);
 
         _fs.Seek(0, SeekOrigin.End);
     }

@@ -115,11 +115,11 @@ public static partial class ZgpWire
 		// The length at 6 counts everything after the first 8 bytes. An empty body gives a 28-byte
 		// packet with 20 there. The field is 16 bits, so it holds only for bodies up to 65,515
 		// bytes.
-		var v9 = 20 + extra.Length;
-		var b = new byte[8 + v9];
+		var length = 20 + extra.Length;
+		var b = new byte[8 + length];
 		b[0] = 0x32; b[1] = (byte)'T'; b[2] = (byte)'E'; b[3] = (byte)'G';
 		BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4), 0x01);
-		BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), (ushort)v9);
+		BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), (ushort)length);
 		BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(8), session);
 		BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(12), command);
 		BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(16), value);

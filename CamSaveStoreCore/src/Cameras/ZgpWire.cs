@@ -53,10 +53,10 @@ public static partial class ZgpWire
 			return null;
 		}
 		var command = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(4));
-		var v10 = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(6));
+		var bodyLength = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(6));
 		// The length at 6 counts the bytes after the 8-byte header, so a datagram shorter than 8
 		// plus that length is cut off and rejected.
-		if (command != 0x0c || bytes.Length < 8 + v10)
+		if (command != 0x0c || bytes.Length < 8 + bodyLength)
 		{
 			return null;
 		}
@@ -388,11 +388,11 @@ public static partial class ZgpWire
 		{
 			return null;
 		}
-		var v31 = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(40));
-		var level = v31 & 0xff;
+		var battery = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(40));
+		var level = battery & 0xff;
 		// A level of 0 or above 100 counts as no reading. For example, 0x164 (356) is level 100
 		// and charging.
-		return level is < 1 or > 100 ? null : (level, (v31 & 256) != 0);
+		return level is < 1 or > 100 ? null : (level, (battery & 256) != 0);
 	}
 
 	/// <summary>
