@@ -50,7 +50,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             _ => null,
         };
         if (serverPlatform is not null)
-            _notices = new OverseerNoticeClient(serverPlatform, "1.1.3", StoreOptions.DataDir);
+            _notices = new OverseerNoticeClient(serverPlatform, StoreInfo.Version, StoreOptions.DataDir);
     }
 
     private bool IsPro => _pro?.IsPro ?? true;
@@ -83,7 +83,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             service = "camsave-store",
             id = _options.EnsureHubId(),
             name = _options.Name,
-            version = "1.1.3",
+            version = StoreInfo.Version,
             root = _options.Root,
         }));
 
@@ -198,7 +198,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
         api.MapGet("/pair/info", (HttpRequest req) =>
         {
             // Through the relay this machine's LAN addresses are of no use.
-            if (req.Headers.ContainsKey("X-CamSave-Relay")) return Results.NotFound();
+            if (req.Headers.ContainsKey(RemoteAccess.RelayHeader)) return Results.NotFound();
 
             var hosts = LanNetwork.PrimaryLanIps();
             var uri = BuildPairingUri(_options, hosts);
@@ -216,7 +216,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
         // The same URL as a QR code, served by the store rather than drawn in the UI.
         api.MapGet("/pair/qr.svg", (HttpContext ctx) =>
         {
-            if (ctx.Request.Headers.ContainsKey("X-CamSave-Relay")) return Results.NotFound();
+            if (ctx.Request.Headers.ContainsKey(RemoteAccess.RelayHeader)) return Results.NotFound();
 
             var uri = BuildPairingUri(_options, LanNetwork.PrimaryLanIps());
             ctx.Response.Headers.CacheControl = "no-store";
@@ -365,7 +365,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
         // The remote pairing details, never handed out through the relay itself.
         api.MapGet("/remote/pairing", (HttpRequest req) =>
         {
-            if (Remote is null || !Remote.Enabled || req.Headers.ContainsKey("X-CamSave-Relay"))
+            if (Remote is null || !Remote.Enabled || req.Headers.ContainsKey(RemoteAccess.RelayHeader))
                 return Results.NotFound();
             return Results.Json(Remote.Pairing());
         });
@@ -529,7 +529,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
         api.MapPost("/cameras/{uid}/wifi", async (string uid, HttpRequest req) =>
         {
             if (_hub is null) return Results.StatusCode(503);
-            if (req.Headers.ContainsKey("X-CamSave-Relay"))
+            if (req.Headers.ContainsKey(RemoteAccess.RelayHeader))
                 return Results.BadRequest(new
                 {
                     ok = false,
@@ -645,7 +645,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             if (_hub is null) return Results.StatusCode(503);
             if (req.Query["confirm"].ToString() != "RESET")
                 return Results.BadRequest(new { error = "Type RESET to confirm." });
-            if (req.Headers.ContainsKey("X-CamSave-Relay"))
+            if (req.Headers.ContainsKey(RemoteAccess.RelayHeader))
                 return Results.BadRequest(new { error = "Reset the camera from home, on the same Wi-Fi." });
             var sent = await _hub.FactoryResetAsync(uid);
             return sent ? Results.Json(new { ok = true })
@@ -731,7 +731,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
 
         try
         {
-            await body.WriteAsync(WavHeader(8000), ctx.RequestAborted);
+            await body.WriteAsync(WavHeader(ZgpWire.AudioRate), ctx.RequestAborted);
             while (!ctx.RequestAborted.IsCancellationRequested)
             {
                 await signal.WaitAsync(ctx.RequestAborted);

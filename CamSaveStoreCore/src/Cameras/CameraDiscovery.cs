@@ -81,7 +81,7 @@ public static class CameraDiscovery
                     foreach (var target in LanNetwork.SubnetHosts(iface))
                     {
                         if (ct.IsCancellationRequested) break;
-                        try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(target, 10104)); }
+                        try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(target, ZgpWire.SearchPort)); }
                         catch (SocketException) { }
                     }
                 }
@@ -104,7 +104,7 @@ public static class CameraDiscovery
         LanNetwork.DisableUdpConnReset(udp.Client);
         udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
         byte[] probe = ZgpWire.SearchPacket();
-        var ep = new IPEndPoint(ip, 10104);
+        var ep = new IPEndPoint(ip, ZgpWire.SearchPort);
         var found = new ConcurrentDictionary<string, ZgpCamera>(StringComparer.OrdinalIgnoreCase);
 
         // Up to three attempts, each waiting a third of the timeout but at least 250 ms.
@@ -128,18 +128,18 @@ public static class CameraDiscovery
             if (ct.IsCancellationRequested) break;
             // Both the limited broadcast and the subnet broadcast are sent, since either may be
             // dropped.
-            try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(IPAddress.Broadcast, 10104)); }
+            try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(IPAddress.Broadcast, ZgpWire.SearchPort)); }
             catch (SocketException) { }
             if (iface is not null)
             {
-                try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(iface.Broadcast, 10104)); }
+                try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(iface.Broadcast, ZgpWire.SearchPort)); }
                 catch (SocketException) { }
             }
             foreach (var extra in extras)
             {
                 if (IPAddress.TryParse(extra, out var ip))
                 {
-                    try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(ip, 10104)); }
+                    try { await udp.SendAsync(probe, probe.Length, new IPEndPoint(ip, ZgpWire.SearchPort)); }
                     catch (SocketException) { }
                 }
             }

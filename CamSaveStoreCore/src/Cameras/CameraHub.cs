@@ -399,7 +399,7 @@ public sealed class CameraHub : IDisposable
             // The stored number is clamped into the defined modes, 0 up to Continuous.
             _recordMode = (RecordMode)Math.Clamp(options.RecordMode, 0, (int)RecordMode.Continuous);
             // Falls back to a fixed default when no camera password is configured.
-            var password = string.IsNullOrEmpty(options.CameraPassword) ? "8888" : options.CameraPassword;
+            var password = string.IsNullOrEmpty(options.CameraPassword) ? CameraSession.DefaultPassword : options.CameraPassword;
             Session = new CameraSession(cam, password, localIp) { MaxQuality = options.MaxQuality };
             Session.FrameReceived += OnFrame;
             Session.AudioReceived += OnAudio;
@@ -719,7 +719,7 @@ public sealed class CameraHub : IDisposable
                 if (_recorder is not null) return true;
                 var path = StoragePaths.BuildPath(_options.Root, Session.Uid, DateTimeOffset.Now, "video/x-msvideo");
                 // Only store audio when the camera has it.
-                _recorder = new MjpegAviWriter(path, audioRate: Session.HasAudio ? 8000 : 0);
+                _recorder = new MjpegAviWriter(path, audioRate: Session.HasAudio ? ZgpWire.AudioRate : 0);
                 // When a recording carries over from an earlier session (the camera moved address),
                 // keep its original start time instead of stamping it with "now".
                 RecordingSince = since ?? DateTimeOffset.Now;

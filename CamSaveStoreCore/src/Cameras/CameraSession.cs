@@ -105,7 +105,7 @@ public sealed class CameraSession : IDisposable
         return ok;
     }
 
-    public Task<bool> RebootAsync() => SendAsync(session => ZgpWire.ControlCmd(session, 80, 0), times: 3);
+    public Task<bool> RebootAsync() => SendAsync(session => ZgpWire.ControlCmd(session, ZgpWire.CmdReboot, 0), times: 3);
     public Task<bool> RequestSdCardAsync() => SendAsync(ZgpWire.SdCardRequest);
     public Task<bool> FormatSdCardAsync() => SendAsync(ZgpWire.SdCardFormat, times: 2);
     public Task<bool> RequestNightAsync() => SendAsync(ZgpWire.NightRequest);
@@ -210,7 +210,7 @@ public sealed class CameraSession : IDisposable
         var ok = await SendAsync(session => ZgpWire.WifiJoin(session, ssid.Trim(), password), times: 5);
         if (!ok) return false;
         await Task.Delay(300);
-        return await SendAsync(session => ZgpWire.ControlCmd(session, 80, 0), times: 4);
+        return await SendAsync(session => ZgpWire.ControlCmd(session, ZgpWire.CmdReboot, 0), times: 4);
     }
 
     public Task<bool> SaveSdCardAsync(bool loop, bool sound)
@@ -230,16 +230,16 @@ public sealed class CameraSession : IDisposable
     }
 
     public Task<bool> SetResolutionAsync(int width, int height)
-        => SendControlAsync(4, (width << 16) | (height & 0xFFFF));
+        => SendControlAsync(ZgpWire.CmdResolution, (width << 16) | (height & 0xFFFF));
 
     public Task<bool> SetBrightnessAsync(int value)
-        => SendControlAsync(6, Math.Clamp(value, 0, 100));
+        => SendControlAsync(ZgpWire.CmdBrightness, Math.Clamp(value, 0, 100));
 
     public Task<bool> SetContrastAsync(int value)
-        => SendControlAsync(7, Math.Clamp(value, 0, 100));
+        => SendControlAsync(ZgpWire.CmdContrast, Math.Clamp(value, 0, 100));
 
     public Task<bool> SetFlipMirrorAsync(bool flip, bool mirror)
-        => SendControlAsync(8, (flip ? 1 : 0) | (mirror ? 2 : 0));
+        => SendControlAsync(ZgpWire.CmdFlipMirror, (flip ? 1 : 0) | (mirror ? 2 : 0));
 
 public bool MaxQuality { get; set; } = true;
 
@@ -629,7 +629,7 @@ public bool MaxQuality { get; set; } = true;
                 {
                     // Stop and close are each sent twice, since UDP gives no delivery guarantee.
                     var stop = ZgpWire.StopPacket(_liveSession);
-                    var close = ZgpWire.ControlCmd(_controlSession ?? 1, 3, 0);
+                    var close = ZgpWire.ControlCmd(_controlSession ?? 1, ZgpWire.CmdClose, 0);
                     udp.Send(stop, stop.Length, cam);
                     udp.Send(close, close.Length, cam);
                 }
