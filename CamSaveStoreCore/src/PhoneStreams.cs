@@ -1,5 +1,3 @@
-using System.IO;
-using System.Collections.Concurrent;
 using System.Text;
 using System.Net.WebSockets;
 using CamSaveStore.Core.Cameras;
