@@ -1,5 +1,4 @@
 using CamSaveStore.Core;
-using CamSaveStore.Core.Cameras;
 using Microsoft.Web.WebView2.Core;
 using System.Diagnostics;
 
@@ -85,9 +84,9 @@ internal sealed class MainForm : Form
         {
             // A fixed user-data folder under AppData keeps the page's storage across runs.
             // CreateDirectory does nothing if the folder exists.
-            var data = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "CamSaveStore", "WebView2");
-            System.IO.Directory.CreateDirectory(data);
+            Directory.CreateDirectory(data);
             var env = await CoreWebView2Environment.CreateAsync(null, data);
             await _web.EnsureCoreWebView2Async(env);
             _web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;

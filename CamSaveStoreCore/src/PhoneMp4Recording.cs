@@ -143,8 +143,8 @@ sealed class PhoneMp4Recording : IDisposable
                 // For example, if the held fragment is at 90000 and the next is at 93000, the
                 // duration is 3000. The value is clamped to 1..450000.
                 uint duration = (uint)Math.Clamp(timestamp - _pendingVideoTimestamp, 1, 450000UL);
-            // While _hasPendingVideo is set, _pending[0] is always the held video fragment.
-            var span = _pending[0].Data;
+                // While _hasPendingVideo is set, _pending[0] is always the held video fragment.
+                var span = _pending[0].Data;
                 int trun = Box(span, "trun");
                 if (trun >= 0 && trun + 20 <= span.Length)
                     BinaryPrimitives.WriteUInt32BigEndian(span.AsSpan(trun + 16, 4), duration);

@@ -113,7 +113,7 @@ public static class QrCode
         PlaceData(m, func, final);
 
         // ---- pick the mask with the lowest penalty ----
-        int bestMask = 0, bestPen = int.MaxValue;
+        int bestPen = int.MaxValue;
         bool[,]? best = null;
         for (int mask = 0; mask < 8; mask++)
         {
@@ -124,7 +124,7 @@ public static class QrCode
             if (ver >= 7) DrawVersion(trial, VersionBits[ver]);
             int pen = Penalty(trial);
             // The strict comparison keeps the lowest mask number on ties.
-            if (pen < bestPen) { bestPen = pen; bestMask = mask; best = trial; }
+            if (pen < bestPen) { bestPen = pen; best = trial; }
         }
         return best!;
     }
@@ -162,7 +162,7 @@ public static class QrCode
     {
         for (int v = 1; v < Versions.Length; v++)
         {
-            var (total, ecc, g1, g1w, g2, g2w) = Versions[v];
+            var (_, _, g1, g1w, g2, g2w) = Versions[v];
             int dataBits = (g1 * g1w + g2 * g2w) * 8;
             // Version 12 holds 290 data codewords, or 2320 bits. 4+16+8×287=2316 fits, while 288
             // bytes would need 2324.

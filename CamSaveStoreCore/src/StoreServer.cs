@@ -18,11 +18,11 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
     private readonly StoreOptions _options;
     private readonly PhoneStreams _phones;
     private readonly ClipStore _store;
-    private readonly CamSaveStore.Core.Cameras.CameraHub? _hub;
+    private readonly CameraHub? _hub;
     private readonly ProLicense? _pro;
     private readonly string _platform;
     private readonly OverseerNoticeClient? _notices;
-    private Microsoft.AspNetCore.Builder.WebApplication? _app;
+    private WebApplication? _app;
 
     /// <summary>Outbound-only relay consumer, when the user opted into remote access.</summary>
     public RemoteAccess? Remote { get; init; }
@@ -33,7 +33,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
     public StoreServer(
         StoreOptions options,
         ClipStore store,
-        CamSaveStore.Core.Cameras.CameraHub? hub = null,
+        CameraHub? hub = null,
         ProLicense? pro = null,
         string platform = "windows")
     {
@@ -62,7 +62,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
 
     public async Task StartAsync()
     {
-        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateSlimBuilder();
+        var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         // Plain HTTP on every interface, so devices on the LAN can reach it.
         builder.WebHost.ConfigureKestrel(k => k.ListenAnyIP(_options.HttpPort));
@@ -75,7 +75,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
         _app = app;
     }
 
-    private void MapRoutes(Microsoft.AspNetCore.Builder.WebApplication app)
+    private void MapRoutes(WebApplication app)
     {
         // Viewer pairing: identifies a store on the LAN without auth.
         app.MapGet("/api/ping", () => Results.Json(new
@@ -144,7 +144,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
             var capturedAt = ParseCapturedAt(req.Headers["X-Captured-At"]);
             var contentType = string.IsNullOrWhiteSpace(req.ContentType) ? "video/mp4" : req.ContentType;
 
-            var clip = await _store.SaveAsync(camera!, capturedAt, contentType, req.Body);
+            var clip = await _store.SaveAsync(camera, capturedAt, contentType, req.Body);
             ClipSaved?.Invoke(clip);
             Log?.Invoke($"saved {clip.RelativePath} ({clip.SizeBytes} bytes)");
             return Results.Json(ToDto(clip), statusCode: 201);
@@ -804,7 +804,7 @@ public sealed class StoreServer : IAsyncDisposable, IDisposable
                 while (queue.TryDequeue(out var jpeg))
                 {
                     var part = System.Text.Encoding.ASCII.GetBytes(
-                        $"\r\n--{"camsaveframe"}\r\nContent-Type: image/jpeg\r\nContent-Length: {jpeg.Length}\r\n\r\n");
+                        $"\r\n--camsaveframe\r\nContent-Type: image/jpeg\r\nContent-Length: {jpeg.Length}\r\n\r\n");
                     await body.WriteAsync(part, ctx.RequestAborted);
                     await body.WriteAsync(jpeg, ctx.RequestAborted);
                     await body.FlushAsync(ctx.RequestAborted);

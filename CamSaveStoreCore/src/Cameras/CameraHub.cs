@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 
 namespace CamSaveStore.Core.Cameras;
 
@@ -439,25 +438,19 @@ public sealed class CameraHub : IDisposable
 
         public CameraStatus Status()
         {
-            var state = Session.State.ToString();
-            var recording = IsRecording;
-            var live = Session.LastFrame is not null;
-            var battery = Session.BatteryPercent;
-            var charging = Session.BatteryCharging;
-            var w = Session.Width;
-            var h = Session.Height;
             // Elapsed recording time in whole seconds, or 0 when not recording.
             var secs = RecordingSince is { } t ? (long)(DateTimeOffset.Now - t).TotalSeconds : 0;
             return new CameraStatus(
-                Session.Uid, Session.Host, state, recording, live, battery, charging, w, h, secs,
+                Session.Uid, Session.Host, Session.State.ToString(), IsRecording, Session.LastFrame is not null,
+                Session.BatteryPercent, Session.BatteryCharging, Session.Width, Session.Height, secs,
                 AutoBrightnessOn, ModeInEffect.ToString(), MotionActive,
                 Session.IsLive, Session.HasAudio, Session.NightVision,
                 Session.SdCard?.SizeMb ?? -2, Session.SdCard?.FreeMb ?? 0,
                 Session.SdCard?.Loop ?? false, Session.SdCard?.Sound ?? false,
                 Session.SdCard?.Recording ?? false,
                 Session.Night?.Mode ?? -1,
-                Session.Night?.Schedule?.Item1 ?? -1,
-                Session.Night?.Schedule?.Item2 ?? -1,
+                Session.Night?.Schedule?.Start ?? -1,
+                Session.Night?.Schedule?.End ?? -1,
                 Session.Night?.HasSensor ?? false);
         }
 

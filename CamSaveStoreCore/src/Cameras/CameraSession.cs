@@ -241,8 +241,7 @@ public sealed class CameraSession : IDisposable
     public Task<bool> SetFlipMirrorAsync(bool flip, bool mirror)
         => SendControlAsync(ZgpWire.CmdFlipMirror, (flip ? 1 : 0) | (mirror ? 2 : 0));
 
-public bool MaxQuality { get; set; } = true;
-
+    public bool MaxQuality { get; set; } = true;
 
     private async Task RunAsync(CancellationToken ct)
     {
@@ -450,8 +449,8 @@ public bool MaxQuality { get; set; } = true;
             // values are read.
             if (ZgpWire.ParseBattery(bytes) is { } power)
             {
-                BatteryPercent = power.Item1;
-                BatteryCharging = power.Item2;
+                BatteryPercent = power.Level;
+                BatteryCharging = power.Charging;
             }
             if (ZgpWire.AudioBlock(bytes) is { } audio)
             {
@@ -496,8 +495,8 @@ public bool MaxQuality { get; set; } = true;
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 timeout.CancelAfter(TimeSpan.FromSeconds(10));
                 using var resp = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
-                if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized ||
-                    resp.StatusCode == System.Net.HttpStatusCode.Forbidden)
+                if (resp.StatusCode == HttpStatusCode.Unauthorized ||
+                    resp.StatusCode == HttpStatusCode.Forbidden)
                 {
                     Set(CameraState.AuthRejected);
                     // After a refusal, the next attempt waits 10 seconds.
@@ -593,7 +592,7 @@ public bool MaxQuality { get; set; } = true;
         {
             // Nothing is sent: the route table picks the interface and reads back
             // which local address it chose, which also covers VPN adapters.
-            using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+            using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // Port 9 is only a routing target; connecting a UDP socket sends nothing.
             probe.Connect(target, 9);
             return (probe.LocalEndPoint as IPEndPoint)?.Address;

@@ -60,10 +60,6 @@ public static partial class ZgpWire
 		{
 			return null;
 		}
-		if (bytes.Length < 48)
-		{
-			return null;
-		}
 		// The port is big-endian here, unlike the little-endian header words.
 		var port = (bytes[34] << 8) | bytes[35];
 		if (port == 0)
@@ -85,7 +81,7 @@ public static partial class ZgpWire
 	{
 		var b = new byte[64];
 		b[0] = 0x31; b[1] = (byte)'T'; b[2] = (byte)'E'; b[3] = (byte)'G';
-		BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4), (ushort)0x0d);
+		BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4), 0x0d);
 		// 56 is the 64-byte packet less the 8-byte header.
 		BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), 56);
 		BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(8), echo.Item1);
