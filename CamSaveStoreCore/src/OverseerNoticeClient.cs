@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace CamSaveStore.Core;
@@ -390,27 +391,27 @@ internal sealed class OverseerNoticeClient
         DateTimeOffset? ExpiresAt);
 
     private sealed record WireNotice(
-        [property: System.Text.Json.Serialization.JsonPropertyName("id")]
+        [property: JsonPropertyName("id")]
         string? Id,
-        [property: System.Text.Json.Serialization.JsonPropertyName("title")]
+        [property: JsonPropertyName("title")]
         string Title,
-        [property: System.Text.Json.Serialization.JsonPropertyName("body")]
+        [property: JsonPropertyName("body")]
         string Body,
-        [property: System.Text.Json.Serialization.JsonPropertyName("cta_label")]
+        [property: JsonPropertyName("cta_label")]
         string CtaLabel,
-        [property: System.Text.Json.Serialization.JsonPropertyName("cta_url")]
+        [property: JsonPropertyName("cta_url")]
         string? CtaUrl,
-        [property: System.Text.Json.Serialization.JsonPropertyName("action")]
+        [property: JsonPropertyName("action")]
         string Action,
-        [property: System.Text.Json.Serialization.JsonPropertyName("tier")]
+        [property: JsonPropertyName("tier")]
         string? Tier,
-        [property: System.Text.Json.Serialization.JsonPropertyName("min_ver")]
+        [property: JsonPropertyName("min_ver")]
         string? MinVersion,
-        [property: System.Text.Json.Serialization.JsonPropertyName("max_ver")]
+        [property: JsonPropertyName("max_ver")]
         string? MaxVersion,
-        [property: System.Text.Json.Serialization.JsonPropertyName("priority")]
+        [property: JsonPropertyName("priority")]
         int? Priority,
-        [property: System.Text.Json.Serialization.JsonPropertyName("expires_at")]
+        [property: JsonPropertyName("expires_at")]
         JsonElement ExpiresAt);
 
     private sealed record NoticeVersion(string[] Core, string[] Prerelease)

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using System.Net.WebSockets;
 using CamSaveStore.Core.Cameras;
 using Microsoft.AspNetCore.Builder;
@@ -72,8 +73,8 @@ internal sealed class PhoneStreams : IDisposable
         _stoppedPath = Path.Combine(StoreOptions.DataDir, $"phone-stopped-{options.HttpPort}.json");
         // The stopped ids persist across restarts. A missing, unreadable or malformed file just
         // leaves the set empty.
-        try { if (File.Exists(_stoppedPath)) foreach (var stoppedId in System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(_stoppedPath)) ?? []) _stoppedIds.Add(stoppedId); }
-        catch (IOException) { } catch (UnauthorizedAccessException) { } catch (System.Text.Json.JsonException) { }
+        try { if (File.Exists(_stoppedPath)) foreach (var stoppedId in JsonSerializer.Deserialize<string[]>(File.ReadAllText(_stoppedPath)) ?? []) _stoppedIds.Add(stoppedId); }
+        catch (IOException) { } catch (UnauthorizedAccessException) { } catch (JsonException) { }
         // Sweeps every 10 s under the lock. It leaves Stopped and RecordWanted alone, so an H.264
         // phone that comes back reopens a file on its next fragment.
         _timer = new Timer(_ => { lock (_gate) foreach (var overIdle in _streams.Values) if (!overIdle.Stopped && DateTimeOffset.UtcNow - overIdle.Seen > RecordingIdleTimeout) { FinishRecording(overIdle); overIdle.Fragments.Clear(); overIdle.BufferedBytes = 0; } }, null, 10_000, 10_000);
@@ -176,7 +177,7 @@ internal sealed class PhoneStreams : IDisposable
         api.MapPost("/phones/{id:guid}/settings", async (string id, HttpRequest request) =>
         {
             // The body is parsed before taking _gate because the lock cannot span an await.
-            using var body = await System.Text.Json.JsonDocument.ParseAsync(request.Body);
+            using var body = await JsonDocument.ParseAsync(request.Body);
             lock (_gate)
             {
                 if (!_streams.TryGetValue(id, out var found) || found.Stopped) return Results.NotFound();
@@ -223,10 +224,10 @@ internal sealed class PhoneStreams : IDisposable
         // The file is written to .tmp and then moved over the old one, so a crash mid-write never
         // leaves a truncated list. A file error still stops the phone in memory.
         api.MapPost("/phones/{id:guid}/stop", (string id) =>
-        { lock (_gate) { _stoppedIds.Add(id); try { Directory.CreateDirectory(Path.GetDirectoryName(_stoppedPath)!); File.WriteAllText(_stoppedPath + ".tmp", System.Text.Json.JsonSerializer.Serialize(_stoppedIds)); File.Move(_stoppedPath + ".tmp", _stoppedPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } if (_streams.TryGetValue(id, out var s)) Stop(s); return Results.Ok(); } });
+        { lock (_gate) { _stoppedIds.Add(id); try { Directory.CreateDirectory(Path.GetDirectoryName(_stoppedPath)!); File.WriteAllText(_stoppedPath + ".tmp", JsonSerializer.Serialize(_stoppedIds)); File.Move(_stoppedPath + ".tmp", _stoppedPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } if (_streams.TryGetValue(id, out var s)) Stop(s); return Results.Ok(); } });
     }
 
-    private static void Configure(StreamState s, System.Text.Json.JsonElement body)
+    private static void Configure(StreamState s, JsonElement body)
     {
         // A missing or non-integer value keeps the current setting.
         int Number(string key, int fallback) => body.TryGetProperty(key, out var value) && value.TryGetInt32(out var number) ? number : fallback;
@@ -242,7 +243,7 @@ internal sealed class PhoneStreams : IDisposable
         bool audio = s.Audio;
         if (body.TryGetProperty("audio", out var audioValue))
         {
-            if (audioValue.ValueKind is not (System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False))
+            if (audioValue.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
                 throw new ArgumentException("Audio must be on or off.");
             audio = audioValue.GetBoolean();
             if (audio && !s.AudioAvailable) throw new ArgumentException("Enable microphone permission in the phone app first.");
@@ -253,7 +254,7 @@ internal sealed class PhoneStreams : IDisposable
         s.Fps = fps;
         s.Quality = quality;
         s.Audio = audio;
-        if (body.TryGetProperty("camera", out var camera) && camera.ValueKind == System.Text.Json.JsonValueKind.String)
+        if (body.TryGetProperty("camera", out var camera) && camera.ValueKind == JsonValueKind.String)
             s.Camera = camera.GetString()![..Math.Min(32, camera.GetString()!.Length)];
         // Revision becomes non-zero, so later hello messages from the phone no longer reapply
         // their settings.
@@ -340,9 +341,9 @@ internal sealed class PhoneStreams : IDisposable
                         }
                         else if (!s.Stopped)
                         {
-                            using var document = System.Text.Json.JsonDocument.Parse(message.ToArray());
+                            using var document = JsonDocument.Parse(message.ToArray());
                             if (document.RootElement.TryGetProperty("asyncAck", out var ack) &&
-                                ack.ValueKind == System.Text.Json.JsonValueKind.True && !asyncAck)
+                                ack.ValueKind == JsonValueKind.True && !asyncAck)
                             { asyncAck = true; sendControlEvents = true; }
                             if (document.RootElement.TryGetProperty("audioAvailable", out var audioAvailable)) s.AudioAvailable = audioAvailable.GetBoolean();
                             if (document.RootElement.TryGetProperty("codec", out var codec) && codec.GetString() == "h264") s.Codec = "h264";
@@ -359,13 +360,13 @@ internal sealed class PhoneStreams : IDisposable
                     if (sendControlEvents)
                         controlTask = ForwardControl();
                     if (response is not null)
-                        await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(response))), WebSocketMessageType.Text, true, ct);
+                        await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(response))), WebSocketMessageType.Text, true, ct);
                     // Checked after the reply, so a stopped phone still receives its final state.
                     // The signal lets ForwardControl send it and exit.
                     lock (_gate) if (s.Stopped || _disposed) { SignalControl(s); break; }
                 }
             }
-            catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException or System.Text.Json.JsonException or ArgumentException)
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException or JsonException or ArgumentException)
             { }
         }
         finally
@@ -397,7 +398,7 @@ internal sealed class PhoneStreams : IDisposable
                         changed = s.ControlChanged.Task;
                         ended = s.Stopped || _disposed;
                     }
-                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(state))), WebSocketMessageType.Text, true, ct);
+                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(state))), WebSocketMessageType.Text, true, ct);
                     if (ended) return;
                     // The 250 ms timeout rechecks the socket and cancellation, and resends state,
                     // even without a change.
@@ -563,7 +564,7 @@ internal sealed class PhoneStreams : IDisposable
                 }
                 if (init != null)
                 {
-                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { mime }))), WebSocketMessageType.Text, true, context.RequestAborted);
+                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { mime }))), WebSocketMessageType.Text, true, context.RequestAborted);
                     await ws.SendAsync(new ArraySegment<byte>(init), WebSocketMessageType.Binary, true, context.RequestAborted);
                 }
                 foreach (var f in pending)
