@@ -65,13 +65,18 @@ sealed class PhoneMp4Recording : IDisposable
         return scales;
     }
 
-    internal static bool IsVideo(byte[] fragment)
+    /// <summary>
+    /// The track id in tfhd: null without a tfhd, and 0 when the box is cut short.
+    /// </summary>
+    static uint? TrackId(byte[] fragment)
     {
-        // A fragment without tfhd counts as video. Otherwise only track 1 does.
         int offset = Box(fragment, "tfhd");
-        return offset < 0 || offset + 12 <= fragment.Length &&
-            BinaryPrimitives.ReadUInt32BigEndian(fragment.AsSpan(offset + 8, 4)) == 1;
+        if (offset < 0) return null;
+        return offset + 12 <= fragment.Length ? BinaryPrimitives.ReadUInt32BigEndian(fragment.AsSpan(offset + 8, 4)) : 0;
     }
+
+    // A fragment without tfhd counts as video. Otherwise only track 1 does.
+    internal static bool IsVideo(byte[] fragment) => TrackId(fragment) is null or 1;
 
     internal static bool IsKey(byte[] fragment)
     {
@@ -126,7 +131,7 @@ sealed class PhoneMp4Recording : IDisposable
         // converted to it; for example, 900000 at 90 kHz is 480000 at 48 kHz.
         ulong origin = _origin.Value;
         if (!video && _timescales.TryGetValue(1, out var videoScale) &&
-            _timescales.TryGetValue(BinaryPrimitives.ReadUInt32BigEndian(fragment.AsSpan(Box(fragment, "tfhd") + 8, 4)), out var scale))
+            _timescales.TryGetValue(TrackId(fragment) ?? 0, out var scale))
             origin = (ulong)((UInt128)origin * scale / videoScale);
         if (timestamp < origin) return false;
         byte[] rebased = (byte[])fragment.Clone();
